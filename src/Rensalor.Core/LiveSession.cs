@@ -208,12 +208,12 @@ public sealed class LiveSession : RensalorSession
         // For example, a 502 with no `message` gives "rensalor.dev answered 502."
         var serverMessage = body.Text("message") ?? $"rensalor.dev answered {(int)status}.";
         // A 401 always means signed out, whatever the body says. A 403 with `bad_origin` falls
-        // through and becomes Refused with the server's message.
+        // through and becomes Rejected with the server's message.
         return status switch
         {
             HttpStatusCode.Unauthorized => new SessionException(FailureKind.NotSignedIn, "Signed out. Sign in again."),
             HttpStatusCode.Forbidden when code != "bad_origin" => new SessionException(FailureKind.NoAccess, "This account doesn't have access to this."),
-            _ => new SessionException(code == null ? FailureKind.Server : FailureKind.Refused, serverMessage, code),
+            _ => new SessionException(code == null ? FailureKind.Server : FailureKind.Rejected, serverMessage, code),
         };
     }
 }

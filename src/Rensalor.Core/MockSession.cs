@@ -31,9 +31,9 @@ public sealed class MockSession : RensalorSession
         cancellationToken.ThrowIfCancellationRequested();
         polls++;
         // polls keeps rising, so once the third poll is reached every later poll also reports
-        // Signed.
+        // Approved.
         signedIn = polls >= 3; // approves on the third poll
-        return Task.FromResult(signedIn ? SigninState.Signed : SigninState.NotDecided);
+        return Task.FromResult(signedIn ? SigninState.Approved : SigninState.Pending);
     }
 
     public Task LogoutAsync()
@@ -44,9 +44,9 @@ public sealed class MockSession : RensalorSession
 
     public Task<Account> AccountAsync(CancellationToken cancellationToken = default) => Task.FromResult(new Account(
         Username: "demo",
-        DisplayName: "Demo account",
-        Rewards: new Dictionary<string, bool>(),
-        Names: new Dictionary<string, string> { ["rensalor"] = "rensalor" }));
+        Name: "Demo account",
+        Flags: new Dictionary<string, bool>(),
+        Apps: new Dictionary<string, string> { ["rensalor"] = "rensalor" }));
 
     /// <summary>
     /// Every request fails with FailureKind.Server, and PostAsync takes the same path.

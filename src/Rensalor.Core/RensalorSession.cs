@@ -41,7 +41,7 @@ public static class SignInFlow
                 var state = await session.SigninStatusAsync(cancellationToken);
                 // A successful poll clears any earlier error message.
                 status(null);
-                if (state != SigninState.NotDecided)
+                if (state != SigninState.Pending)
                 {
                     return state;
                 }

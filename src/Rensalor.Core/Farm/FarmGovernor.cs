@@ -34,9 +34,9 @@ public sealed class FarmGovernor
             lastHeavy = now;
         }
 
-        // Priority stays Interactive for a full StepUpAfter after the last heavy sample.
+        // Priority stays Idle for a full StepUpAfter after the last heavy sample.
         var backOff = lastHeavy is { } last && now - last < limits.StepUpAfter; // recent heavy use
-        var priority = backOff ? FarmPriority.Interactive : FarmPriority.Batch;
+        var priority = backOff ? FarmPriority.Idle : FarmPriority.BelowNormal;
 
         // Paused wins over the other checks. With OnlyWhenIdle, agents run only while the machine
         // is away: input idle for Away, load fully free and no capture app.
@@ -46,7 +46,7 @@ public sealed class FarmGovernor
             level = 0;
             upSince = null;
             // The step-up timer is reset, so resuming starts again from one agent.
-            return new FarmDecision(0, wanted, FarmPriority.Interactive, paused, null);
+            return new FarmDecision(0, wanted, FarmPriority.Idle, paused, null);
         }
         if (level == 0)
         {
