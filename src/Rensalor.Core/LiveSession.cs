@@ -92,9 +92,12 @@ public sealed class LiveSession : RensalorSession
     /// </summary>
     public async Task LogoutAsync()
     {
+        // Bumping `generation` keeps a reply still in flight from bringing the cookie back.
+        string? loggedOut;
+        lock (gate) { loggedOut = token; token = null; signinToken = null; generation++; store.Clear(); }
         // Send it with the token being logged out, not whatever value `CallAsync` would read
         // mid-send.
-        try { await CallAsync(HttpMethod.Post, "account/api/logout", new { }, CancellationToken.None, token).ConfigureAwait(false); }
+        try { await CallAsync(HttpMethod.Post, "account/api/logout", new { }, CancellationToken.None, loggedOut).ConfigureAwait(false); }
         catch { /* best-effort — the local session is cleared regardless */ }
     }
     public Task<byte[]> GetAsync(string path, CancellationToken cancellationToken = default)

@@ -90,13 +90,21 @@ public class LiveSessionTests
     }
 
     [Fact]
-    public async Task AStaleStoredTokenIsRefusedAndCleared()
+    public async Task SignOutEndsTheSessionOnTheSiteAndLocally()
     {
-        store.Save("stale");
-        var session = new LiveSession(http, store);
-        Assert.True(session.HasSession);
-        Assert.Equal(FailureKind.NotSignedIn, (await Assert.ThrowsAsync<SessionException>(() => session.AccountAsync())).Kind);
+        var session = await SignedIn();
+        var token = store.Load()!;
+        await session.LogoutAsync();
         Assert.False(session.HasSession);
+        Assert.Null(store.Load());
+        Assert.False(new LiveSession(http, store).HasSession);
+
+        // The signed-out token, put back, is refused by the site and cleared from the store.
+        store.Save(token);
+        var stale = new LiveSession(http, store);
+        Assert.True(stale.HasSession);
+        Assert.Equal(FailureKind.NotSignedIn, (await Assert.ThrowsAsync<SessionException>(() => stale.AccountAsync())).Kind);
+        Assert.False(stale.HasSession);
         Assert.Null(store.Load());
     }
 }
