@@ -31,6 +31,6 @@ public class SessionStoreTests
         Assert.Null(new SessionStore(path, new BrokenProtector()).Load());
         store.Clear();
         Assert.Null(store.Load());
-        store.Clear();
+        store.Clear(); // nothing kept is no error
     }
 }

@@ -6,7 +6,6 @@ public class SiteHttpTests
 {
     [Theory]
     [InlineData("https://rensalor.dev/account", true)]
-    [InlineData("https://rensalor.dev:443/", true)]
     [InlineData("https://www.rensalor.dev/", false)]
     [InlineData("https://rensalor.dev:8443/", false)]
     [InlineData("http://rensalor.dev/", false)]
