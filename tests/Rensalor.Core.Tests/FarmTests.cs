@@ -63,6 +63,8 @@ public class FarmTests
             var decision = new FarmGovernor().Next(sample, settings);
             Assert.Equal((0, "in use"), (decision.Level, decision.Reason));
         }
+        // With MaxAgents 1, light use also wants one agent, and it still counts as in use.
+        Assert.Equal("in use", new FarmGovernor().Next(inUse[3], settings with { MaxAgents = 1 }).Reason);
         Assert.Equal(1, new FarmGovernor().Next(Free(TimeSpan.Zero, idle: away), settings).Level);
     }
 

@@ -40,7 +40,7 @@ public sealed class FarmGovernor
 
         // Paused wins over the other checks. With OnlyWhenIdle, agents run only while the machine
         // is away: input idle for Away, load fully free and no capture app.
-        string? paused = settings.Paused ? "paused" : settings.OnlyWhenIdle && !IsAway(sample, settings, wanted, max) ? "in use" : null;
+        string? paused = settings.Paused ? "paused" : settings.OnlyWhenIdle && !IsAway(sample, settings, reason) ? "in use" : null;
         if (paused is not null)
         {
             level = 0;
@@ -109,9 +109,9 @@ public sealed class FarmGovernor
         return app is { Length: > 0 } ? (floor, $"app {app}", false) : (max, "free", false);
     }
 
-    private static bool IsAway(LoadSample sample, FarmSettings settings, int wanted, int max)
+    private static bool IsAway(LoadSample sample, FarmSettings settings, string reason)
     {
         // A missing InputIdle counts as not away.
-        return sample.InputIdle is { } idle && idle >= settings.Away && wanted == max && sample.CaptureApp is null;
+        return sample.InputIdle is { } idle && idle >= settings.Away && reason == "free" && sample.CaptureApp is null;
     }
 }
