@@ -138,7 +138,7 @@ public sealed class LiveSession : RensalorSession
             if (method == HttpMethod.Post)
             {
                 // Every state-changing request carries the site's Origin and the request marker.
-                request.Headers.Add("Origin", "https://rensalor.dev");
+                request.Headers.Add("Origin", SiteHttp.Origin);
                 request.Headers.Add("X-Rensalor-Request", "1");
                 request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             }
