@@ -172,7 +172,7 @@ public sealed class Updater
         // InvalidDataException.
         var key = new Ed25519PublicKeyParameters(publicKey);
         // Plain Ed25519: no context.
-        if (!key.Verify(Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Algorithm.Ed25519, null, bytes, 0, bytes.Length, Convert.FromBase64String(feed.Signature), 0))
+        if (!key.Verify(Ed25519.Algorithm.Ed25519, null, bytes, 0, bytes.Length, Convert.FromBase64String(feed.Signature), 0))
         {
             throw new InvalidDataException("The update signature doesn't match.");
         }
